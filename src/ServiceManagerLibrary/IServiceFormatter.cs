@@ -1,0 +1,10 @@
+namespace Installer.InstallTools
+{
+    /// <summary>
+    /// Formats service information to human readable formats.
+    /// </summary>
+    public interface IServiceFormatter
+    {
+        string FormatDisplayName(ServiceInformation service);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Installer.InstallTools
+{
+    public enum RegistrationType
+    {
+        SelfRegister,
+        DotNet,
+        Custom,
+    }
+}
