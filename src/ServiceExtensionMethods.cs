@@ -88,7 +88,7 @@ namespace Installer.InstallTools
                 throw new ArgumentNullException(nameof(key));
             }
 
-            return Path.GetFileName(key.Name);
+            return key.Name.Substring(key.Name.LastIndexOf('\\') + 1);
         }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace Installer.InstallTools
         /// <param name="key">Key to retrieve for.</param>
         /// <param name="defaultValue">Value to use if the key is not set.</param>
         /// <returns>Global value for the specified key, or the default value.</returns>
-        public static T GetGlobalProperty<T>(this AppDomain domain, string key, T defaultValue)
+        public static T GetGlobalProperty<T>(this AppDomain domain, string key, T defaultValue = default(T))
         {
             if (domain == null)
             {

@@ -106,7 +106,7 @@ namespace Installer.InstallTools
                 }
 
                 var subKeyNames = serviceMetadataKey.GetSubKeyNames();
-                if (subKeyNames.Contains(serviceName))
+                if (subKeyNames.Contains(serviceName, StringComparer.OrdinalIgnoreCase))
                 {
                     serviceMetadataKey.DeleteSubKeyTree(serviceName);
                 }

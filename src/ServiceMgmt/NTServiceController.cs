@@ -182,7 +182,7 @@ namespace Installer.InstallTools
                         string removeCommand = rkEntry.GetValue("UnregisterCommand").ToString();
                         var parsedCommand = ParseServiceCommand(removeCommand);
 
-                        ProcessStartInfo processInfo = new ProcessStartInfo(parsedCommand.Item1);
+                        ProcessStartInfo processInfo = new ProcessStartInfo(parsedCommand.Item1.Trim('"'));
                         processInfo.Arguments = parsedCommand.Item2;
                         processInfo.CreateNoWindow = true;
                         processInfo.UseShellExecute = false;
@@ -429,10 +429,10 @@ namespace Installer.InstallTools
                     {
                         sc.Stop();
                         sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeout));
-
-                        sc.Start();
-                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(timeout));
                     }
+
+                    sc.Start();
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(timeout));
                 }
 
                 return string.Empty;

@@ -18,7 +18,7 @@ namespace Installer.InstallTools
 
         protected override void SetServiceMetadata()
         {
-            Service.UnregisterCommand = null;
+            Service.UnregisterCommand = $"\"{Service.Executable}\" -UnregServer";
 
             base.SetServiceMetadata();
         }

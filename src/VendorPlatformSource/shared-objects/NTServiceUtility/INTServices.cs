@@ -4,9 +4,6 @@ using System.ServiceProcess;
 using System.Management;
 using System.DirectoryServices;
 
-using Common;
-using Common.ErrorHandling;
-using WinUtilities;
 
 namespace Installer.InstallTools
 {
