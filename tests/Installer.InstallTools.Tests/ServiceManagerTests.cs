@@ -24,10 +24,10 @@ namespace Installer.InstallTools.Tests
             Assert.Equal("Acme Widget Second", ServiceValue("Second", "DisplayName"));
             Assert.Equal("First", MetadataValue("First", ""));
 
-            ServiceManager.SetServiceOperationDelay("0.5");
+            ServiceManager.SetServiceOperationDelay("1");
             var watch = Stopwatch.StartNew();
             Assert.True(manager.DisableInstalledServices());
-            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(0.5));
+            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(1));
         }
 
         [Fact]
