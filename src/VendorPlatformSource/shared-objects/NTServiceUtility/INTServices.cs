@@ -4,7 +4,6 @@ using System.ServiceProcess;
 using System.Management;
 using System.DirectoryServices;
 
-
 namespace Installer.InstallTools
 {
 	/// <summary>
