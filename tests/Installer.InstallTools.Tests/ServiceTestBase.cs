@@ -31,7 +31,7 @@ namespace Installer.InstallTools.Tests
         {
             var registryPath = Path.Combine(Path.GetTempPath(), "installtools-tests-" + Guid.NewGuid());
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registryPath);
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(registryPath, true);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(registryPath, true);
             Environment.SetEnvironmentVariable("systemroot", Path.Combine(Path.GetDirectoryName(SelfRegService), "sc", "bin"));
         }
 
