@@ -94,9 +94,7 @@ namespace Installer.InstallTools.Tests
         [Fact]
         public void StartAndStopInstalledServices_FollowDependencyOrder_AndStartAutoOnesOnly()
         {
-            var manager = NewManager();
-            RegisterAll(manager);
-            manager.InstallRegisteredServices();
+            var manager = InstallAll();
 
             var log = CaptureLog(() => Assert.True(manager.StartInstalledServices(10)));
             Assert.True(Running("SelfRegService") && Running("DotNetSvc"));
@@ -111,9 +109,7 @@ namespace Installer.InstallTools.Tests
         [Fact]
         public void StartStopAndRemoveService_ActOnTheNamedServices()
         {
-            var manager = NewManager();
-            RegisterAll(manager);
-            manager.InstallRegisteredServices();
+            var manager = InstallAll();
 
             Assert.True(manager.StartService("SelfRegService/DotNetSvc", 10));
             Assert.True(Running("SelfRegService") && Running("DotNetSvc"));
@@ -130,9 +126,7 @@ namespace Installer.InstallTools.Tests
         [Fact]
         public void EnableDisableAndHalt_SetStartupTypes_AndHaltStops()
         {
-            var manager = NewManager();
-            RegisterAll(manager);
-            manager.InstallRegisteredServices();
+            var manager = InstallAll();
 
             Assert.True(manager.EnableInstalledServices());
             Assert.Equal(new object[] { 2, 0, 2, 1, 3, 0 }, new[] { "SelfRegService", "DotNetSvc", "CustomSvc" }
@@ -151,9 +145,7 @@ namespace Installer.InstallTools.Tests
         [Fact]
         public void RemoveInstalledServices_UnregistersEachType_AndMetadataCanBeRemovedAlone()
         {
-            var manager = NewManager();
-            RegisterAll(manager);
-            manager.InstallRegisteredServices();
+            var manager = InstallAll();
 
             Assert.True(manager.RemoveInstalledServices());
             Assert.False(Installed("SelfRegService") || Installed("DotNetSvc") || Installed("CustomSvc"));
@@ -171,9 +163,7 @@ namespace Installer.InstallTools.Tests
         [Fact]
         public void SetServiceUserAccount_SetsAllInstalledOrTheListedServices()
         {
-            var manager = NewManager();
-            RegisterAll(manager);
-            manager.InstallRegisteredServices();
+            var manager = InstallAll();
 
             Assert.True(manager.SetServiceUserAccount(@"NT AUTHORITY\LocalService", "", ""));
             Assert.Equal(@"NT AUTHORITY\LocalService", ServiceValue("CustomSvc", "ObjectName"));

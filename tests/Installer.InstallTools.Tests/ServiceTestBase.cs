@@ -60,14 +60,17 @@ namespace Installer.InstallTools.Tests
         }
 
         /// <summary>
-        /// Registers a self-registering service, a .NET service that depends on it and a custom service.
+        /// Registers and installs a self-registering service, a .NET service that depends on it and a custom service.
         /// </summary>
-        protected static void RegisterAll(ServiceManager manager)
+        protected static ServiceManager InstallAll()
         {
+            var manager = NewManager();
             manager.RegisterService("SelfRegService", SelfRegService, "AUTO", "", "");
             manager.RegisterDotNetService("DotNetSvc", SelfRegService, "DELAYED", "SelfRegService", "", "Dot Net", "Runs .NET");
             manager.RegisterCustomService("CustomSvc", SelfRegService, "MANUAL", "",
                 $"\"{Sc}\" create CustomSvc binPath= custom.exe", $"\"{Sc}\" delete CustomSvc", "", "");
+            manager.InstallRegisteredServices();
+            return manager;
         }
 
         protected static void RunSc(string args)
