@@ -199,7 +199,7 @@ namespace Installer.InstallTools
             {
                 value = result;
             }
-            else
+            else if (retrievedValue != null)
             {
                 try
                 {

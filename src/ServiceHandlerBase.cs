@@ -340,7 +340,7 @@ namespace Installer.InstallTools
             }
 
             var parameters =
-                $"failure {Service.Name} reset= 0 actions= restart/{Service.RestartSeconds}/restart/{Service.RestartSeconds}//";
+                $"failure {Service.Name} reset= 0 actions= restart/{Service.RestartSeconds * 1000}/restart/{Service.RestartSeconds * 1000}//";
 
             if (!RunExecutable(ServiceControlUtility, parameters))
             {
@@ -392,7 +392,7 @@ namespace Installer.InstallTools
         /// </summary>
         /// <param name="value">Value to escape.</param>
         /// <returns>The escaped value, or null if the value is null.</returns>
-        private static string EscapeQuotedArgument(string value)
+        protected static string EscapeQuotedArgument(string value)
         {
             if (value == null)
             {

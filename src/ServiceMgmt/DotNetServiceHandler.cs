@@ -12,9 +12,9 @@ namespace Installer.InstallTools
         protected override void PerformRegistration()
         {
             var binPath = string.IsNullOrWhiteSpace(Service.RegisterCommandOptions)
-                ? Service.Executable
-                : $"{Service.Executable} {Service.RegisterCommandOptions.Trim()}";
-            RunRegistrationCommand(ServiceControlUtility, $"create {Service.Name} binPath= \"{binPath}\"");
+                ? $"\"{Service.Executable}\""
+                : $"\"{Service.Executable}\" {Service.RegisterCommandOptions.Trim()}";
+            RunRegistrationCommand(ServiceControlUtility, $"create {Service.Name} binPath= \"{EscapeQuotedArgument(binPath)}\"");
         }
 
         protected override void SetServiceMetadata()

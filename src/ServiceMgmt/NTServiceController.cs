@@ -765,11 +765,7 @@ namespace Installer.InstallTools
                     {
                         if ((rule.FileSystemRights & FileSystemRights.WriteData) > 0)
                         {
-                            return true;
-                        }
-                        else
-                        {
-                            return false;
+                            return rule.AccessControlType == AccessControlType.Allow;
                         }
                     }
                 }
@@ -859,7 +855,6 @@ namespace Installer.InstallTools
 
             serviceName = CommonClass.RemoveWhiteSpace(serviceName);
             logOnAccount = CommonClass.RemoveWhiteSpace(logOnAccount);
-            password = CommonClass.RemoveWhiteSpace(password);
 
             try
             {

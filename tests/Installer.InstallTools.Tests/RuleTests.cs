@@ -109,6 +109,7 @@ namespace Installer.InstallTools.Tests
             Assert.Equal(7, AppDomain.CurrentDomain.GetGlobalProperty("name", 7));
             Assert.Equal(7, AppDomain.CurrentDomain.GetGlobalProperty("missing", 7));
             Assert.Null(AppDomain.CurrentDomain.GetGlobalProperty<string>("missing"));
+            Assert.Equal("fallback", AppDomain.CurrentDomain.GetGlobalProperty("missing", "fallback"));
         }
 
         [Fact]

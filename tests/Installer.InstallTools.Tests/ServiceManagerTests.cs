@@ -63,9 +63,9 @@ namespace Installer.InstallTools.Tests
             Assert.True(manager.InstallRegisteredServices());
 
             Assert.Equal(SelfRegService, ServiceValue("SelfRegService", "ImagePath"));
-            Assert.Equal(SelfRegService + " -opt", ServiceValue("DotNetSvc", "ImagePath"));
+            Assert.Equal($"\"{SelfRegService}\" -opt", ServiceValue("DotNetSvc", "ImagePath"));
             Assert.Equal(new[] { "SelfRegService" }, ServiceValue("DotNetSvc", "DependOnService"));
-            Assert.Equal("restart/30/restart/30//", ServiceValue("DotNetSvc", "FailureActions"));
+            Assert.Equal("restart/30000/restart/30000//", ServiceValue("DotNetSvc", "FailureActions"));
             Assert.Equal("TestVendor TestProduct Dot Net", ServiceValue("DotNetSvc", "DisplayName"));
             Assert.Equal("Runs \"quoted\" .NET", ServiceValue("DotNetSvc", "Description"));
             Assert.Equal("custom.exe", ServiceValue("CustomSvc", "ImagePath"));
