@@ -285,7 +285,7 @@ namespace Installer.InstallTools
         protected IEnumerable<string> RemoveMissingServiceDependencies(IEnumerable<string> allDependencies)
         {
             var existingDependencies = new List<string>();
-            var serviceController_HKEY_LOCAL_MACHINE = GetExistingServiceNames();
+            var existingServiceNames = GetExistingServiceNames();
             foreach (var service in allDependencies)
             {
                 if (int.TryParse(service, out var notUsed))
@@ -293,7 +293,7 @@ namespace Installer.InstallTools
                     continue;
                 }
 
-                if (!serviceController_HKEY_LOCAL_MACHINE.Contains(service))
+                if (!existingServiceNames.Contains(service))
                 {
                     GlobalLog.LogInfo($"Service {Service.Name} has a dependency on '{service}' which was not found. " +
                                       "This dependency will not be registered with Windows.");

@@ -228,7 +228,7 @@ namespace Installer.InstallTools
 
             if (serviceKey.GetValue<string>(SERVICE_NAME, null) == null)
             {
-                return ReadSerivceInformationFromLegacyRegistryKey(serviceKey);
+                return ReadServiceInformationFromLegacyRegistryKey(serviceKey);
             }
             var serviceName = serviceKey.GetValue<string>(SERVICE_NAME);
             var executable = serviceKey.GetValue<string>(EXECUTABLE);
@@ -247,13 +247,13 @@ namespace Installer.InstallTools
             var dependencyList = serviceKey.GetValue<string>(DEPENDENCIES, string.Empty);
             information.Dependencies = ParseDependencies(dependencyList);
 
-            var registrationType = RegistrationType(serviceKey, serviceName);
+            var registrationType = GetRegistrationType(serviceKey, serviceName);
             information.RegistrationType = registrationType;
 
             return information;
         }
 
-        private static ServiceInformation ReadSerivceInformationFromLegacyRegistryKey(
+        private static ServiceInformation ReadServiceInformationFromLegacyRegistryKey(
             RegistryKey serviceKey)
         {
             if (serviceKey == null)
@@ -268,7 +268,7 @@ namespace Installer.InstallTools
 
             var information = new ServiceInformation(serviceName, executable)
             {
-                RegistrationType = Installer.InstallTools.RegistrationType.SelfRegister,
+                RegistrationType = RegistrationType.SelfRegister,
                 StartupType = GetStandardServiceStartupType(serviceName),
                 UnregisterCommand = unregisterCommand,
                 Dependencies = new string[0]
@@ -299,7 +299,7 @@ namespace Installer.InstallTools
             return startupType;
         }
 
-        private static RegistrationType RegistrationType(RegistryKey serviceKey, string serviceName)
+        private static RegistrationType GetRegistrationType(RegistryKey serviceKey, string serviceName)
         {
             RegistrationType registrationType;
             var registrationTypeString = serviceKey.GetValue<string>(REGISTRATION_TYPE, null);
@@ -316,8 +316,8 @@ namespace Installer.InstallTools
             {
                 registrationType = string.IsNullOrWhiteSpace(
                     serviceKey.GetValue<string>(UNREGISTER_COMMAND, null))
-                    ? Installer.InstallTools.RegistrationType.DotNet
-                    : Installer.InstallTools.RegistrationType.SelfRegister;
+                    ? RegistrationType.DotNet
+                    : RegistrationType.SelfRegister;
             }
 
             return registrationType;
