@@ -288,7 +288,7 @@ namespace Installer.InstallTools
             var existingServiceNames = GetExistingServiceNames();
             foreach (var service in allDependencies)
             {
-                if (int.TryParse(service, out var notUsed))
+                if (int.TryParse(service, out _))
                 {
                     continue;
                 }
@@ -313,7 +313,7 @@ namespace Installer.InstallTools
                 return;
             }
 
-            dependencies = dependencies.Where(d => !int.TryParse(d, out var notUsed));
+            dependencies = dependencies.Where(d => !int.TryParse(d, out _));
             dependencies = RemoveMissingServiceDependencies(dependencies);
             dependencies = dependencies.Where(d => !ServiceManager.IsInhibitedDependency(d));
 
@@ -410,7 +410,7 @@ namespace Installer.InstallTools
         private static HashSet<string> GetExistingServiceNames()
         {
             var services =
-                new HashSet<string>((IEqualityComparer<string>)StringComparer.InvariantCultureIgnoreCase);
+                new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
             try
             {

@@ -247,8 +247,7 @@ namespace Installer.InstallTools
             var dependencyList = serviceKey.GetValue<string>(DEPENDENCIES, string.Empty);
             information.Dependencies = ParseDependencies(dependencyList);
 
-            var registrationType = GetRegistrationType(serviceKey, serviceName);
-            information.RegistrationType = registrationType;
+            information.RegistrationType = GetRegistrationType(serviceKey, serviceName);
 
             return information;
         }

@@ -752,16 +752,13 @@ namespace Installer.InstallTools
         /// <returns>TRUE if the particular user has Write access</returns>
         private static bool CheckAccountWriteAccessOnFolder(string acctName, string directory)
         {
-            string directoryName = directory;
-            string accountName = acctName;
-
             try
             {
-                DirectoryInfo dInfo = new DirectoryInfo(directoryName);
+                DirectoryInfo dInfo = new DirectoryInfo(directory);
                 DirectorySecurity dSecurity = dInfo.GetAccessControl(AccessControlSections.All);
                 foreach (FileSystemAccessRule rule in dSecurity.GetAccessRules(true, true, typeof(NTAccount)))
                 {
-                    if (rule.IdentityReference.Value.Equals(accountName, StringComparison.CurrentCultureIgnoreCase))
+                    if (rule.IdentityReference.Value.Equals(acctName, StringComparison.CurrentCultureIgnoreCase))
                     {
                         if ((rule.FileSystemRights & FileSystemRights.WriteData) > 0)
                         {
